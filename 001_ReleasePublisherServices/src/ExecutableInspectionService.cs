@@ -24,9 +24,9 @@ public sealed class ExecutableInspectionService
         string hash = await HashService.Sha256Async(path, cancellationToken);
 
         return new ExecutableMetadata(
-            FullPath: info.FullName,
+            FilePath: info.FullName,
             FileName: info.Name,
-            FileSize: info.Length,
+            SizeBytes: info.Length,
             ProductName: version.ProductName?.Trim() ?? "",
             InternalName: NormalizeInternalName(version.InternalName),
             ProductVersion: version.ProductVersion?.Trim() ?? "",

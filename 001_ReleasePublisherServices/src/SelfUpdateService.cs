@@ -17,7 +17,7 @@ public sealed class SelfUpdateService
     public const string ProductName = "Release Publisher";
     public const string CanonicalFileName = "Release Publisher.exe";
 
-    private const string BaseUrl = "https://files.updates.example/downloads/ProgramVersionsDB/ReleasePublisher/";
+    private static string BaseUrl => Environment.GetEnvironmentVariable("RELEASE_PUBLISHER_UPDATE_URL") ?? "https://files.updates.example/downloads/ProgramVersionsDB/ReleasePublisher/";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(10) };
 
     public static string NormalizeChannel(string? channel) =>
@@ -197,6 +197,12 @@ public sealed class SelfUpdateService
             var tempPath = helperPath + ".new";
             File.WriteAllBytes(tempPath, bytes);
             File.Move(tempPath, helperPath, overwrite: true);
+        }
+
+        // Outside Windows the extracted helper only starts with its execute bit.
+        if (!OperatingSystem.IsWindows())
+        {
+            File.SetUnixFileMode(helperPath, File.GetUnixFileMode(helperPath) | UnixFileMode.UserExecute);
         }
 
         try

@@ -35,6 +35,13 @@ public partial class App : Application, IXamlMetadataProvider
         {
             AppLog.Write("OnLaunched entered.");
 
+            // A copy launched under a versioned filename hands off to the update helper and exits.
+            if (ExecutableNameNormalizationService.HandleBeforeUi())
+            {
+                Environment.Exit(0);
+                return;
+            }
+
             // Enforce single instance as early as possible in OnLaunched.
             // If another instance exists, ask it to foreground, then terminate this process.
             _singleInstance = new SingleInstanceService("SYRETIA.ProgramPublisher.v1");
