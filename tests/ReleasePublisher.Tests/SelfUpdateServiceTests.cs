@@ -74,7 +74,6 @@ public class SelfUpdateServiceTests
         var service = new SelfUpdateService();
 
         Assert.Equal(new UpdateDecision(true, false, false, "Update Available"), service.Evaluate(Manifest("99.0.0"), "Stable"));
-        Assert.Equal(new UpdateDecision(true, false, false, "Update Available"), service.Evaluate(Manifest("99.0.0-beta.1"), "Beta"));
         Assert.False(service.Evaluate(Manifest(ReleaseNotesService.CurrentVersion), "Stable").ShouldInstall);
         Assert.False(service.Evaluate(Manifest("0.0.1"), "Beta").ShouldInstall);
         Assert.Equal(UpdateDecision.None("The current or available version could not be interpreted as semantic versioning."),

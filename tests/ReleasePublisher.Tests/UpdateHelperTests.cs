@@ -80,7 +80,8 @@ public class UpdateHelperTests
         Assert.Equal(1, RunHelper(Arguments("replace", source, target, TestSupport.Sha256(source))));
 
         Assert.Equal(oldBuild, File.ReadAllText(target));
-        Assert.Equal(["new", "old"], Started.Split('\n'));
+        // The rolled-back build is relaunched just before the helper exits.
+        Assert.True(SpinWait.SpinUntil(() => Started == "new\nold", 10_000), Started);
     }
 
     [Fact]
