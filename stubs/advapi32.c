@@ -158,6 +158,15 @@ static int write_field(FILE *file, uint32_t size, const void *bytes)
     return fwrite(&size, sizeof size, 1, file) == 1 && (size == 0 || fwrite(bytes, 1, size, file) == size);
 }
 
+static int write_record(FILE *file, const Record *record)
+{
+    return fwrite(&record->type, sizeof record->type, 1, file) == 1
+        && fwrite(&record->persist, sizeof record->persist, 1, file) == 1
+        && write_field(file, record->target_size, record->target)
+        && write_field(file, record->user_size, record->user)
+        && write_field(file, record->blob_size, record->blob);
+}
+
 /* Replaces the record of the same type and target, or adds one; the store is rewritten whole. */
 int CredWriteW(const CREDENTIALW *credential, uint32_t flags)
 {
@@ -184,18 +193,10 @@ int CredWriteW(const CREDENTIALW *credential, uint32_t flags)
     umask(previous);
     if (file) {
         ok = 1;
-        for (size_t i = 0; i <= count && ok; i++) {
-            Record *record = i < count ? &records[i] : &incoming;
-            if (record == existing)
-                record = &incoming;
-            else if (i == count && existing)
-                break;
-            ok = fwrite(&record->type, sizeof record->type, 1, file) == 1
-                && fwrite(&record->persist, sizeof record->persist, 1, file) == 1
-                && write_field(file, record->target_size, record->target)
-                && write_field(file, record->user_size, record->user)
-                && write_field(file, record->blob_size, record->blob);
-        }
+        for (size_t i = 0; i < count && ok; i++)
+            if (&records[i] != existing)
+                ok = write_record(file, &records[i]);
+        ok = ok && write_record(file, &incoming);
         ok = (fclose(file) == 0) && ok && rename(temp, path) == 0;
         if (!ok)
             remove(temp);

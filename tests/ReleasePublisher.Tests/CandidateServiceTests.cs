@@ -17,7 +17,7 @@ public class CandidateServiceTests
         Assert.Equal((exe, "Release Publisher V0.4.1.exe", new FileInfo(exe).Length), (metadata.FilePath, metadata.FileName, metadata.SizeBytes));
         Assert.Equal(("Release Publisher", "ReleasePublisher.Services"), (metadata.ProductName, metadata.InternalName));
         Assert.StartsWith(ReleaseNotesService.CurrentVersion, metadata.ProductVersion);
-        Assert.Equal(TestSupport.Sha256(exe), metadata.Sha256);
+        Assert.Equal(SelfUpdateService.Sha256File(exe), metadata.Sha256);
     }
 
     [Fact]

@@ -103,7 +103,7 @@ public class SelfUpdateServiceTests
         using var server = new UpdateServer();
         var build = TestSupport.CopyServicesAsExe(TestSupport.NewFolder());
         server.Files["Release Publisher V0.4.1.exe"] = File.ReadAllBytes(build);
-        var manifest = Manifest(ReleaseNotesService.CurrentVersion, TestSupport.Sha256(build));
+        var manifest = Manifest(ReleaseNotesService.CurrentVersion, SelfUpdateService.Sha256File(build));
         manifest.ReleaseNotesMarkdown = "Notes of the staged update";
 
         var staged = await new SelfUpdateService().DownloadAndStageAsync(manifest);

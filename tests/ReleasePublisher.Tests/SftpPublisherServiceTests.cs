@@ -50,7 +50,7 @@ public class SftpPublisherServiceTests
         {
             var copy = Path.Combine(folder, "remote.exe");
             using (var output = File.Create(copy)) sftp.DownloadFile(finalPath, output);
-            Assert.Equal(metadata.Sha256, TestSupport.Sha256(copy));
+            Assert.Equal(metadata.Sha256, SelfUpdateService.Sha256File(copy));
             using var sidecar = JsonDocument.Parse(sftp.ReadAllText($"{remote}/.vmvmeta/{candidate.GeneratedFilename}.json"));
             var root = sidecar.RootElement;
             Assert.Equal(("ReleasePublisher", "Release Publisher", ReleaseNotesService.CurrentVersion, "stable", candidate.GeneratedFilename),
@@ -67,7 +67,7 @@ public class SftpPublisherServiceTests
 
         var other = Path.Combine(folder, "other.exe");
         File.WriteAllText(other, "other bytes");
-        var otherMetadata = metadata with { FilePath = other, SizeBytes = 11, Sha256 = TestSupport.Sha256(other) };
+        var otherMetadata = metadata with { FilePath = other, SizeBytes = 11, Sha256 = SelfUpdateService.Sha256File(other) };
         var collision = await publisher.PublishAsync(new CandidateService(registry).Build(otherMetadata), Settings);
         Assert.Equal((PublishResultKind.VersionCollision, finalPath), (collision.Kind, collision.RemotePath));
 

@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using ReleasePublisher.Services;
 using Xunit;
 
@@ -40,6 +39,4 @@ internal static class TestSupport
         File.Copy(typeof(AppPaths).Assembly.Location, path, overwrite: true);
         return path;
     }
-
-    public static string Sha256(string path) => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path)));
 }

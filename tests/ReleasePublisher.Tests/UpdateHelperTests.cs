@@ -62,7 +62,7 @@ public class UpdateHelperTests
         var source = Program("download", "new");
         var newBuild = File.ReadAllText(source);
 
-        Assert.Equal(0, RunHelper(Arguments("replace", source, target, TestSupport.Sha256(source))));
+        Assert.Equal(0, RunHelper(Arguments("replace", source, target, SelfUpdateService.Sha256File(source))));
 
         Assert.Equal(newBuild, File.ReadAllText(target));
         Assert.Contains("echo old", File.ReadAllText(target + ".rollback"));
@@ -77,7 +77,7 @@ public class UpdateHelperTests
         var oldBuild = File.ReadAllText(target);
         var source = Program("download", "new", exitsAtOnce: true);
 
-        Assert.Equal(1, RunHelper(Arguments("replace", source, target, TestSupport.Sha256(source))));
+        Assert.Equal(1, RunHelper(Arguments("replace", source, target, SelfUpdateService.Sha256File(source))));
 
         Assert.Equal(oldBuild, File.ReadAllText(target));
         // The rolled-back build is relaunched just before the helper exits.
@@ -91,7 +91,7 @@ public class UpdateHelperTests
         var versioned = Path.Combine(_folder, "Release Publisher V0.4.1.exe");
         File.Copy(target, versioned);
 
-        Assert.Equal(0, RunHelper(Arguments("normalize", versioned, target, TestSupport.Sha256(versioned))));
+        Assert.Equal(0, RunHelper(Arguments("normalize", versioned, target, SelfUpdateService.Sha256File(versioned))));
 
         Assert.False(File.Exists(versioned));
         Assert.True(File.Exists(target));
@@ -105,7 +105,7 @@ public class UpdateHelperTests
         var versioned = Program("Release Publisher V0.4.1.exe", "launched");
         var before = (File.ReadAllText(target), File.ReadAllText(versioned));
 
-        Assert.Equal(1, RunHelper(Arguments("normalize", versioned, target, TestSupport.Sha256(versioned))));
+        Assert.Equal(1, RunHelper(Arguments("normalize", versioned, target, SelfUpdateService.Sha256File(versioned))));
         Assert.Equal(1, RunHelper(Arguments("normalize", versioned, target, new string('0', 64), replaceExisting: true)));
 
         Assert.Equal(before, (File.ReadAllText(target), File.ReadAllText(versioned)));
