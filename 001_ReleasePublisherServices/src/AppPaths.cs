@@ -11,6 +11,7 @@ public static class AppPaths
     public static string SettingsFile => Path.Combine(Root, "settings.json");
     public static string RegistryFile => Path.Combine(Root, "programs.json");
     public static string HistoryFile => Path.Combine(Root, "publish-history.jsonl");
+    public static string KnownHostsFile => Path.Combine(Root, "known-hosts.json");
     public static string LogFile => Path.Combine(Root, "publisher.log");
     public static string UpdaterDirectory => Path.Combine(Root, "Updater");
     public static string UpdateLogFile => Path.Combine(Root, "self-update.log");

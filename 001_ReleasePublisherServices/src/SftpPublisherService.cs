@@ -28,6 +28,7 @@ public sealed class SftpPublisherService
             var password = RequirePassword(settings);
             using var client = new SftpClient(settings.SftpHost, settings.SftpPort, settings.SftpUsername, password);
             client.ConnectionInfo.Timeout = TimeSpan.FromSeconds(15);
+            TrustKnownHostKey(client, settings);
             client.Connect();
             client.Disconnect();
         });
@@ -63,6 +64,7 @@ public sealed class SftpPublisherService
             var metadataTempPath = $"{metadataPath}.uploading";
             using var sftp = new SftpClient(settings.SftpHost, settings.SftpPort, settings.SftpUsername, password);
             sftp.ConnectionInfo.Timeout = TimeSpan.FromSeconds(20);
+            TrustKnownHostKey(sftp, settings);
             sftp.Connect();
             EnsureDirectory(sftp, remoteDirectory);
             EnsureDirectory(sftp, metadataDirectory);
@@ -177,6 +179,27 @@ public sealed class SftpPublisherService
             ?? throw new InvalidOperationException("No SFTP password is stored in Windows Credential Manager.");
     }
 
+    /// <summary>
+    /// The first host key seen for a host and port is kept in known-hosts.json and trusted; a
+    /// different key later is refused, so the connection fails before the password is sent.
+    /// </summary>
+    private static void TrustKnownHostKey(BaseClient client, PublisherSettings settings)
+    {
+        client.HostKeyReceived += (_, e) =>
+        {
+            var knownHosts = JsonStore.LoadOrDefault(AppPaths.KnownHostsFile, () => new Dictionary<string, string>());
+            var host = $"{settings.SftpHost.Trim().ToLowerInvariant()}:{settings.SftpPort}";
+            var fingerprint = "SHA256:" + e.FingerPrintSHA256;
+            if (knownHosts.TryGetValue(host, out var known))
+            {
+                e.CanTrust = known == fingerprint;
+                return;
+            }
+            knownHosts[host] = fingerprint;
+            JsonStore.SaveAtomic(AppPaths.KnownHostsFile, knownHosts);
+        };
+    }
+
     private static string NormalizeRemoteDirectory(string path)
     {
         // Backslashes become slashes and trailing slashes are dropped, so "/a/b/" and "\a\b" both
@@ -212,6 +235,7 @@ public sealed class SftpPublisherService
         {
             using var ssh = new SshClient(settings.SftpHost, settings.SftpPort, settings.SftpUsername, password);
             ssh.ConnectionInfo.Timeout = TimeSpan.FromSeconds(20);
+            TrustKnownHostKey(ssh, settings);
             ssh.Connect();
             // A separate SSH session is needed because the SFTP channel cannot run commands; "--"
             // stops a path starting with '-' being read as an option.

@@ -98,6 +98,15 @@ public class SftpPublisherServiceTests
         Credentials.SavePassword(Settings.SftpHost, Settings.SftpPort, Settings.SftpUsername, Setting("RP_SFTP_PASSWORD"));
         await publisher.TestConnectionAsync(Settings);
 
+        // The server's key is remembered at first connection; another key under that host is refused.
+        var knownHosts = File.ReadAllText(AppPaths.KnownHostsFile);
+        var changed = JsonSerializer.Deserialize<Dictionary<string, string>>(knownHosts)!;
+        changed[$"{Settings.SftpHost}:{Settings.SftpPort}"] = "SHA256:a key this server does not have";
+        File.WriteAllText(AppPaths.KnownHostsFile, JsonSerializer.Serialize(changed));
+        var impostor = await Assert.ThrowsAsync<Renci.SshNet.Common.SshConnectionException>(() => publisher.TestConnectionAsync(Settings));
+        Assert.Equal("Host key could not be verified.", impostor.Message);
+        File.WriteAllText(AppPaths.KnownHostsFile, knownHosts);
+
         var noHost = await Assert.ThrowsAsync<InvalidOperationException>(() => publisher.TestConnectionAsync(new PublisherSettings { SftpUsername = "me" }));
         Assert.Equal("Configure the SFTP host and username first.", noHost.Message);
         var noPassword = await Assert.ThrowsAsync<InvalidOperationException>(() =>
