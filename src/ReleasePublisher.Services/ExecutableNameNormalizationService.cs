@@ -26,12 +26,12 @@ public static class ExecutableNameNormalizationService
         var launchedFileName = Path.GetFileName(processPath);
         // Returning false means the UI should start normally; true means this process must exit
         // without showing its window.
-        if (string.Equals(launchedFileName, "Release Publisher.exe", StringComparison.OrdinalIgnoreCase)) return false;
+        if (string.Equals(launchedFileName, SelfUpdateService.CanonicalFileName, StringComparison.OrdinalIgnoreCase)) return false;
         try
         {
             var directory = Path.GetDirectoryName(processPath)
                 ?? throw new InvalidOperationException("The executable directory could not be determined.");
-            var target = Path.Combine(directory, "Release Publisher.exe");
+            var target = Path.Combine(directory, SelfUpdateService.CanonicalFileName);
             var launchedHash = SelfUpdateService.Sha256File(processPath);
             bool force = false;
             if (File.Exists(target))
@@ -44,11 +44,11 @@ public static class ExecutableNameNormalizationService
                     var targetVersionInfo = FileVersionInfo.GetVersionInfo(target);
                     // A differing file whose product name is not this app is never replaced, so an
                     // unrelated executable cannot be overwritten.
-                    if (!string.Equals(targetVersionInfo.ProductName?.Trim(), "Release Publisher", StringComparison.OrdinalIgnoreCase))
+                    if (!string.Equals(targetVersionInfo.ProductName?.Trim(), SelfUpdateService.ProductName, StringComparison.OrdinalIgnoreCase))
                     {
                         MessageBoxW(0,
                             $"Release Publisher was launched as:\n{launchedFileName}\n\n" +
-                            $"But '{"Release Publisher.exe"}' already exists and does not identify as Release Publisher.\n\n" +
+                            $"But '{SelfUpdateService.CanonicalFileName}' already exists and does not identify as Release Publisher.\n\n" +
                             "Nothing was overwritten.",
                             "Release Publisher - Filename Collision",
                             MbIconError);
@@ -58,7 +58,7 @@ public static class ExecutableNameNormalizationService
                     var installedVersion = targetVersionInfo.ProductVersion?.Trim() ?? "unknown";
                     var choice = MessageBoxW(0,
                         $"This copy was launched with a versioned or non-standard filename:\n\n{launchedFileName} ({launchedVersion})\n\n" +
-                        $"A different '{"Release Publisher.exe"}' already exists ({installedVersion}).\n\n" +
+                        $"A different '{SelfUpdateService.CanonicalFileName}' already exists ({installedVersion}).\n\n" +
                         "Yes = replace the installed copy with the one you just launched.\n" +
                         "No = keep and launch the existing installed copy.\n" +
                         "Cancel = exit without changing either file.",
@@ -82,7 +82,7 @@ public static class ExecutableNameNormalizationService
             // This only schedules the rename; the running executable cannot replace itself while
             // in use, so the process exits right after.
             new SelfUpdateService().NormalizeRunningExecutable(processPath, target, launchedHash, force);
-            AppLog.Write($"Executable filename normalization scheduled: '{launchedFileName}' -> '{"Release Publisher.exe"}'.");
+            AppLog.Write($"Executable filename normalization scheduled: '{launchedFileName}' -> '{SelfUpdateService.CanonicalFileName}'.");
             return true;
         }
         catch (Exception ex)
