@@ -1,8 +1,5 @@
-using System.IO.Compression;
-using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
-using Renci.SshNet;
 
 namespace ReleasePublisher.Services;
 

@@ -1,7 +1,4 @@
 using System.IO;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.Json;
 using ReleasePublisher.Models;
 
 namespace ReleasePublisher.Services;
