@@ -93,7 +93,7 @@ public sealed class CandidateService(ProgramRegistryService registry)
         if (warnings.Count > 0)
             displayMessages.AddRange(warnings.Select(x => "WARNING: " + x));
 
-        candidate.ValidationMessage = string.Join(System.Environment.NewLine, displayMessages);
+        candidate.ValidationMessage = string.Join(Environment.NewLine, displayMessages);
         return candidate;
     }
 
@@ -105,7 +105,7 @@ public sealed class CandidateService(ProgramRegistryService registry)
         if (string.IsNullOrWhiteSpace(template))
             template = "{product} V{version}.exe";
         // Without {version}, two releases would map to the same server file.
-        if (!template.Contains("{version}", System.StringComparison.OrdinalIgnoreCase))
+        if (!template.Contains("{version}", StringComparison.OrdinalIgnoreCase))
         {
             error = "Server filename template must contain {version} so different releases cannot overwrite one another.";
             return false;
@@ -114,14 +114,14 @@ public sealed class CandidateService(ProgramRegistryService registry)
         // {version} is replaced first. Case-insensitive matching means "{Version}" also works. An
         // unknown placeholder is left as literal text.
         string generated = template
-            .Replace("{version}", version.ToString(), System.StringComparison.OrdinalIgnoreCase)
-            .Replace("{product}", registration.ProductName, System.StringComparison.OrdinalIgnoreCase)
-            .Replace("{id}", registration.Id, System.StringComparison.OrdinalIgnoreCase)
-            .Replace("{prefix}", registration.FilenamePrefix, System.StringComparison.OrdinalIgnoreCase)
-            .Replace("{channel}", version.Channel, System.StringComparison.OrdinalIgnoreCase)
+            .Replace("{version}", version.ToString(), StringComparison.OrdinalIgnoreCase)
+            .Replace("{product}", registration.ProductName, StringComparison.OrdinalIgnoreCase)
+            .Replace("{id}", registration.Id, StringComparison.OrdinalIgnoreCase)
+            .Replace("{prefix}", registration.FilenamePrefix, StringComparison.OrdinalIgnoreCase)
+            .Replace("{channel}", version.Channel, StringComparison.OrdinalIgnoreCase)
             .Trim();
 
-        if (string.IsNullOrWhiteSpace(generated) || !generated.EndsWith(".exe", System.StringComparison.OrdinalIgnoreCase))
+        if (string.IsNullOrWhiteSpace(generated) || !generated.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
         {
             error = "Server filename template must produce an .exe filename.";
             return false;
@@ -129,7 +129,7 @@ public sealed class CandidateService(ProgramRegistryService registry)
 
         // GetFileName differing from the whole string means a folder separator crept in, for
         // example through a product name containing '\'.
-        if (!string.Equals(Path.GetFileName(generated), generated, System.StringComparison.Ordinal)
+        if (!string.Equals(Path.GetFileName(generated), generated, StringComparison.Ordinal)
             || generated.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
         {
             error = "Server filename template produced an invalid filename. Do not include folders or invalid Windows filename characters.";

@@ -47,10 +47,10 @@ public static class ReleaseNotesService
             // (case-insensitive) and are not blank, so notes left over from an older or failed
             // update never replace the built-in list.
             if (pending is { } notes &&
-                string.Equals(notes.Item1, CurrentVersion, StringComparison.OrdinalIgnoreCase) &&
-                !string.IsNullOrWhiteSpace(notes.Item2))
+                string.Equals(notes.Version, CurrentVersion, StringComparison.OrdinalIgnoreCase) &&
+                !string.IsNullOrWhiteSpace(notes.Notes))
             {
-                return notes.Item2.Trim();
+                return notes.Notes.Trim();
             }
             return BuiltInNotes.Trim();
         }
