@@ -141,12 +141,11 @@ public static class AdjacentReleaseNotesService
         if (string.IsNullOrWhiteSpace(changelog) || string.IsNullOrWhiteSpace(version))
             return "";
 
-        string v = version.Trim();
         // Splitting only on '\n' after folding CRLF and lone CR means mixed line endings all split
         // the same way.
         var lines = changelog.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
 
-        string escaped = Regex.Escape(v);
+        string escaped = Regex.Escape(version.Trim());
         var headerRegex = new Regex(
             $@"^\s*#{{1,6}}\s*(?:\[)?(?:v)?{escaped}(?:\])?(?:\s|$)",
             RegexOptions.IgnoreCase);

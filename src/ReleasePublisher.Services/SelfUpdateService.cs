@@ -38,11 +38,10 @@ public sealed class SelfUpdateService
             }
 
             await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
-            var manifest = await JsonSerializer.DeserializeAsync<UpdateManifest>(
+            return await JsonSerializer.DeserializeAsync<UpdateManifest>(
                 stream,
                 new JsonSerializerOptions { PropertyNameCaseInsensitive = true },
                 cancellationToken);
-            return manifest;
         }
         catch (Exception ex)
         {

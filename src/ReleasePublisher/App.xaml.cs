@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Markup;
 using Microsoft.UI.Xaml.Media;
@@ -93,18 +94,16 @@ public partial class App : Application, IXamlMetadataProvider
 
     private static void ShowFatalStartupError(Exception ex)
     {
-        var logPath = AppPaths.LogFile;
         var text = "Release Publisher could not start.\n\n"
             + ex.GetType().Name + ": " + ex.Message + "\n\n"
-            + "A diagnostic log was written to:\n" + logPath;
+            + "A diagnostic log was written to:\n" + AppPaths.LogFile;
 
         // 0x10 is MB_ICONERROR; the zero owner handle gives an unowned box, since startup may have
         // failed before any window existed.
         _ = MessageBox(IntPtr.Zero, text, "Release Publisher - Startup Error", 0x00000010);
     }
 
-    [global::System.Runtime.InteropServices.DllImport("user32.dll",
-        CharSet = global::System.Runtime.InteropServices.CharSet.Unicode)]
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern int MessageBoxW(IntPtr hWnd, string text, string caption, uint type);
 
     private static int MessageBox(IntPtr hWnd, string text, string caption, uint type)
